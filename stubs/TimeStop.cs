@@ -8,6 +8,5 @@ public class TimeStop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init()
     {
-        name = "TimeStop";
     }
 }
